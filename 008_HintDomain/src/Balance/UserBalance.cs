@@ -1,0 +1,4 @@
+namespace Hint.Domain.Balance;
+
+/// <summary>Fuel ("свечи") balance.</summary>
+public sealed record UserBalance(decimal Fuel, bool Low);
