@@ -10,6 +10,12 @@ public enum AppErrorCode
     NetworkError,
     ServerError,
     Unexpected,
+    RtmSendFailed,
+    RtmConnectionFailed,
+    OperationFailed,
+    ServiceError,
+    ValidationError,
+    StorageFailed,
 }
 
 /// <summary>
