@@ -146,7 +146,7 @@ public sealed class AdvRestApiClient : IAdvRestApiClient
             var body = await response.Content.ReadAsStringAsync(cancellationToken);
             if (response.StatusCode == HttpStatusCode.Unauthorized)
             {
-                return Result<string>.Fail(new AppError(unauthorizedCode, body));
+                return Result<string>.Fail(new AppError(unauthorizedCode, response.ReasonPhrase ?? "Unauthorized"));
             }
 
             return response.IsSuccessStatusCode
