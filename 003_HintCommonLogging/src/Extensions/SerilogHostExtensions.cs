@@ -25,9 +25,9 @@ public static class SerilogHostExtensions
                     throw new InvalidOperationException("Serilog configuration is missing");
                 }
 
-                // Evaluated inside the lambda, so the calling assembly is the one that runs the
-                // callback, which may differ from UseLogger's caller.
-                var startAssemblyName = Assembly.GetCallingAssembly().GetName().Name;
+                // The entry assembly names the app; the callback's calling assembly would be the
+                // logging library that runs it.
+                var startAssemblyName = Assembly.GetEntryAssembly()?.GetName().Name;
                 lc.Enrich.FromLogContext()
                     .Enrich.WithThreadId()
                     .Enrich.WithSpan()
