@@ -156,7 +156,7 @@ public sealed class NtpTimeClient : INtpTimeClient
         var fraction = BinaryPrimitives.ReadUInt32BigEndian(
             buffer.AsSpan(offset + sizeof(uint), sizeof(uint)));
         // The fraction is in units of 2^-32 s; 0x80000000 gives 5,000,000 ticks, half a second.
-        var ticks = (long)seconds * TimeSpan.TicksPerSecond
+        var ticks = seconds * TimeSpan.TicksPerSecond
                     + (long)(fraction * (TimeSpan.TicksPerSecond / 4294967296.0));
 
         return NtpEpoch.AddTicks(ticks);

@@ -1,4 +1,5 @@
 using adv.srv.api;
+using Hint.Application.Interfaces;
 using Hint.Application.Rtm;
 using Hint.Common;
 using Hint.Domain.Balance;
@@ -18,7 +19,7 @@ public sealed record RtmPacketProcessingResult(
     public static RtmPacketProcessingResult None { get; } = new(null, null, Array.Empty<RtmAppEvent>());
 }
 
-public sealed class RtmPacketProcessor : Hint.Application.Interfaces.IRtmPacketProcessor
+public sealed class RtmPacketProcessor : IRtmPacketProcessor
 {
     private readonly IRtmMessageDispatcher _dispatcher;
     private readonly ILogger<RtmPacketProcessor> _logger;

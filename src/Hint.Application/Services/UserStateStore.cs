@@ -1,4 +1,5 @@
 using Hint.Domain.Balance;
+using Hint.Domain.Trainer;
 
 namespace Hint.Application.Services;
 
@@ -116,7 +117,7 @@ public sealed class UserStateStore : IUserStateStore
         Changed?.Invoke(this, snapshot);
     }
 
-    public void UpdateTrainerMode(Domain.Trainer.TrainerMode mode)
+    public void UpdateTrainerMode(TrainerMode mode)
     {
         UserStateSnapshot snapshot;
         lock (_sync)
@@ -152,5 +153,5 @@ public sealed class UserStateStore : IUserStateStore
     /// mode.
     /// </summary>
     private static UserStateSnapshot CreateEmpty()
-        => new(null, string.Empty, string.Empty, false, false, Domain.Trainer.TrainerMode.Unspecified, DateTimeOffset.UtcNow);
+        => new(null, string.Empty, string.Empty, false, false, TrainerMode.Unspecified, DateTimeOffset.UtcNow);
 }
