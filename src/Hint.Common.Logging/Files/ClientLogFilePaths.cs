@@ -10,7 +10,7 @@ public static class ClientLogFilePaths
     /// Serilog inserts the date (and a sequence number after a size roll) before the extension, so
     /// the pattern must match "client-" plus anything ending in ".log".
     /// </summary>
-    public const string FileNamePattern = "client-*.log*";
+    public const string FileNamePattern = FileNamePrefix + "*.log*";
 
     public static string LogDirectoryPath { get; } =
         Path.Combine(
@@ -21,5 +21,5 @@ public static class ClientLogFilePaths
     /// <summary>
     /// Template passed to the file sink; the rolling date is appended after "client-".
     /// </summary>
-    public static string LogFilePathTemplate { get; } = Path.Combine(LogDirectoryPath, "client-.log");
+    public static string LogFilePathTemplate { get; } = Path.Combine(LogDirectoryPath, FileNamePrefix + ".log");
 }
