@@ -44,7 +44,7 @@ public sealed class ServerCatalog : IServerCatalog
 
         // Fixed at false, so GetAll returns only the production hosts and the internal list below
         // is never reached.
-        var includeLocalHost = false;
+        var includeInternalHosts = false;
 
         foreach (var item in ServerCatalogDefaults.ProductionHosts)
         {
@@ -59,7 +59,7 @@ public sealed class ServerCatalog : IServerCatalog
             AddUnique(result, new ServerOption(item.Host, rest, rtm, item.Label));
         }
 
-        if (!includeLocalHost)
+        if (!includeInternalHosts)
         {
             return result;
         }
