@@ -3,7 +3,7 @@ using System.Globalization;
 namespace Hint.Localization;
 
 /// <summary>
-/// A static catalogue — deliberately not a global culture-table scan. The task
+/// A static catalogue — deliberately not a global culture-table scan. The app
 /// needs three languages, not one hundred and eighty.
 /// </summary>
 public static class LanguageCatalog
